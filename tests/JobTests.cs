@@ -39,6 +39,8 @@ public class JobTests
         }
         Assert.Contains(Enumerable.Range(0, 181), i => episodes[0][i * Simulator.ObservationLength] == 1f); // a request appeared
         Assert.Equal(episodes[0], episodes[1]);
+        Assert.Equal("ack", sim.Ask("seed 8"));
+        Assert.NotEqual(episodes[0], sim.Reset().Concat(Enumerable.Range(0, 180).SelectMany(i => sim.Step(0).observation)));
     }
 
     [Fact]
@@ -83,7 +85,7 @@ public class JobTests
         Ambulance ambulance = null;
         for (int i = 0; i < 600 && !states.Contains(Ambulance.State.InTransitToBase); i++)
         {
-            var reward = sim.Step(0).reward;
+            sim.Step(0);
             if (ambulance == null && request.servicingAmbulance != null)
             {
                 ambulance = request.servicingAmbulance;
@@ -91,8 +93,6 @@ public class JobTests
             }
             if (ambulance != null && ambulance.state == Ambulance.State.WaitingAtRequestSite && !states.Contains(ambulance.state))
             {
-                var expected = request.ServedIn < 30 ? 1f : request.ServedIn < 60 ? 0.5f : 0f;
-                Assert.InRange(reward, expected - 0.03f, expected);
                 Assert.Equal(new Color(1f, 0.5f, 0f), request.GetComponent<SpriteRenderer>().color);
                 Assert.Same(ClosestTo(request, ERSManager.Instance.hospitals), ambulance.currentHospital);
             }
@@ -166,6 +166,26 @@ public class JobTests
         var relocating = ERSManager.Instance.ambulances.Single(a => a.state == Ambulance.State.Relocating);
         Assert.Contains("\"ambs_relocating\":2", sim.Step(3).info); // 0 to 1 takes an idle one, though the relocating one is nearer
         Assert.Same(ERSManager.Instance.bases[0], relocating.currentBase);
+    }
+
+    [Fact]
+    public void RewardCountsEachRequestReachedByHowLongItWaitedLessFuel()
+    {
+        using var sim = new Simulator();
+        var ambulances = ERSManager.Instance.ambulances;
+        var waitedFor = new List<double>();
+        var before = ambulances.Select(a => a.state).ToArray();
+        for (int i = 0; i < 1440 && !(waitedFor.Any(w => w < 30) && waitedFor.Any(w => w >= 30 && w < 60)); i++)
+        {
+            var reward = sim.Step(0).reward;
+            var reached = ambulances.Where((a, n) => a.state == Ambulance.State.WaitingAtRequestSite && before[n] != a.state).Select(a => a.currentRequest.ServedIn).ToList();
+            var expected = reached.Sum(w => w < 30 ? 1f : w < 60 ? 0.5f : 0f) - 0.005f * ambulances.Count(a => a.state != Ambulance.State.Idle);
+            Assert.Equal(expected, reward, 0.0001f);
+            waitedFor.AddRange(reached);
+            before = ambulances.Select(a => a.state).ToArray();
+        }
+        Assert.Contains(waitedFor, w => w < 30);
+        Assert.Contains(waitedFor, w => w >= 30 && w < 60);
     }
 
     static T ClosestTo<T>(Request request, IEnumerable<T> candidates) where T : Component
