@@ -18,7 +18,7 @@ sealed class Simulator : IDisposable
     readonly Thread player = new Thread(SimulatorScene.Run) { IsBackground = true };
     readonly UdpClient client = new UdpClient();
 
-    // Starts the player, reads the port it prints, and inits it.
+    // Starts the player, reads the port it prints, inits it and waits for its first frame.
     public Simulator()
     {
         var log = new StringWriter();
@@ -37,6 +37,8 @@ sealed class Simulator : IDisposable
         client.Connect("127.0.0.1", Port);
         client.Client.ReceiveTimeout = 10000;
         Assert.Equal("ack", Ask("init"));
+        // init is answered from Environment.Start; an answer from its Update comes after every other Start (RequestsPool fills its pool there).
+        Assert.Equal("9", Ask("action_space_n"));
     }
 
     public int Port { get; }
