@@ -320,37 +320,37 @@ public class Environment : MonoBehaviour
             var b = ERSManager.Instance.bases[i];
             sb.Append($"\"base{ b.ID }\":{b.allocatedAmbulances.Count},");
         }
-        int a1 = 0;
-        int a2 = 0;
-        int a3 = 0;
-        int a4 = 0;
-        int a5 = 0;
+        int idle = 0;
+        int toBase = 0;
+        int toHospital = 0;
+        int toRequest = 0;
+        int relocating = 0;
         foreach (var a in ERSManager.Instance.ambulances)
         {
             switch (a.state)
             {
                 case Ambulance.State.Idle:
-                    a1++;
+                    idle++;
                     break;
                 case Ambulance.State.Relocating:
-                    a5++;
+                    relocating++;
                     break;
                 case Ambulance.State.InTransitToBase:
-                    a2++;
+                    toBase++;
                     break;
                 case Ambulance.State.InTransitToHospital:
-                    a3++;
+                    toHospital++;
                     break;
                 case Ambulance.State.InTransitToRequest:
-                    a4++;
+                    toRequest++;
                     break;
             }
         }
-        sb.Append($"\"ambs_idle\":{a1},");
-        sb.Append($"\"ambs_relocating\":{a5},");
-        sb.Append($"\"ambs_to_base\":{a2},");
-        sb.Append($"\"ambs_to_request\":{a4},");
-        sb.Append($"\"ambs_to_hospital\":{a3}");
+        sb.Append($"\"ambs_idle\":{idle},");
+        sb.Append($"\"ambs_relocating\":{relocating},");
+        sb.Append($"\"ambs_to_base\":{toBase},");
+        sb.Append($"\"ambs_to_request\":{toRequest},");
+        sb.Append($"\"ambs_to_hospital\":{toHospital}");
         sb.Append("}");
         return sb.ToString();
     }
