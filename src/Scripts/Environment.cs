@@ -147,8 +147,7 @@ public class Environment : MonoBehaviour
                     quitting = true;
                     break;
                 case "observation_space_n":
-                    var l = GetObservationSpaceLength();
-                    ReplyMessage("" + l);
+                    ReplyMessage("" + GetObservationSpaceLength());
                     break;
                 case "action_space_n":
                     ReplyMessage("" + GetActionSpaceLength());

@@ -10,10 +10,9 @@ public class RequetsGenerator : MonoBehaviour
     {
         var reqsPerSec = (requestsPerHour / 60) / 60;
         var probaOfRequestEveryFrame = Game.Instance.simulatedSecondsPerFrame * reqsPerSec; // how many seconds in one frame / seconds in one request = prob of success
-        var prob = probaOfRequestEveryFrame;
         var random = Game.Instance.Random;
         var r = (float)random.NextDouble();
-        if ( r < prob )
+        if ( r < probaOfRequestEveryFrame )
         {
             var pos = new Vector2(this.transform.position.x + transform.localScale.x * ((float)random.NextDouble() - 0.5f), this.transform.position.y + transform.localScale.y * ((float)random.NextDouble() - 0.5f));
             RequestsPool.Instance.CreateNew(pos);
